@@ -5,7 +5,6 @@ using Avalonia.Input;
 using Avalonia.Interactivity;
 using Avalonia.Markup.Xaml;
 using FluentAvalonia.UI.Controls;
-using ImagePicker.Utility;
 
 namespace ImagePicker.Windows.Main
 {

@@ -277,11 +277,11 @@ public class MainWindowModel : MainWindowModelBase, IAsyncDisposable
                 {
                     result = ImageGroupBuilder.Build(
                         new GroupingOptions(
-                            inputFolderPath: sourcePath,
-                            folderGroupPattern: groupPattern,
-                            maxFileCount: maxFileCount,
-                            maxGroupSize: maxGroupSize,
-                            scanDirectoryPaths: scanDirectoryPaths));
+                            SourcePath: sourcePath,
+                            GroupPattern: groupPattern,
+                            MaxFileCount: maxFileCount,
+                            MaxGroupSize: maxGroupSize,
+                            ExcludedDirectoryPaths: scanDirectoryPaths));
                 }
                 catch (Exception ex) when (ex is DirectoryNotFoundException or ArgumentException)
                 {

@@ -1,0 +1,34 @@
+using Avalonia.Headless.XUnit;
+using Xunit;
+
+namespace ImagePicker.Tests;
+
+public class StartTests
+{
+    [AvaloniaFact]
+    public async Task Start_ConfigFile_OpensOnFirstGroup()
+    {
+        using var workspace = new Workspace();
+        workspace.Image("a/1.png");
+        workspace.Image("b/1.png");
+
+        var (_, model) = await workspace.OpenAsync();
+
+        await Workspace.WaitUntil(() => model.GroupPositionText.Value == "1 / 2");
+        Assert.Equal("a", model.GroupKeyText.Value);
+        Assert.Equal("a/1.png", model.CurrentMemberPathText.Value);
+    }
+
+    [AvaloniaFact]
+    public async Task Start_MissingSourceFolder_ShowsLoadErrorAndNoGroup()
+    {
+        using var workspace = new Workspace();
+
+        var (_, model) = await workspace.OpenAsync(sourcePath: workspace.InSource("missing"));
+
+        await Workspace.WaitUntil(() => model.ErrorText.Value != "");
+        Assert.StartsWith("Load に失敗しました", model.ErrorText.Value);
+        Assert.Equal("0 / 0", model.GroupPositionText.Value);
+        Assert.Empty(model.Thumbnails.Value);
+    }
+}
