@@ -80,8 +80,7 @@ public class BitmapCache
                 _order.RemoveLast();
             }
 
-            var added = node;
-            image.ContinueWith(_ => Forget(added), CancellationToken.None,
+            image.ContinueWith(_ => Forget(node), CancellationToken.None,
                 TaskContinuationOptions.NotOnRanToCompletion, TaskScheduler.Default);
             return image;
         }

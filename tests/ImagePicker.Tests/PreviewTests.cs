@@ -1,20 +1,27 @@
 using Avalonia;
 using Avalonia.Headless.XUnit;
 using ImagePicker.Internal;
+using ImagePicker.Windows.Main;
 using Xunit;
 
 namespace ImagePicker.Tests;
 
 public class PreviewTests
 {
-    [AvaloniaFact]
-    public async Task Preview_ShowsCurrentMember_BrokenFileFails()
+    private static async Task<MainWindowModel> OpenGroupWithBrokenMemberAsync(Workspace workspace)
     {
-        using var workspace = new Workspace();
         workspace.Image("a/1.png", 40, 30);
         workspace.Image("a/2.png", 10, 20);
         workspace.Broken("a/3.png");
         var (_, model) = await workspace.OpenAsync();
+        return model;
+    }
+
+    [AvaloniaFact]
+    public async Task Preview_ShowsCurrentMember_BrokenFileFails()
+    {
+        using var workspace = new Workspace();
+        var model = await OpenGroupWithBrokenMemberAsync(workspace);
 
         await Workspace.WaitUntil(() => model.PreviewImage.Value is not null);
         Assert.Equal(new PixelSize(40, 30), model.PreviewImage.Value!.PixelSize);
@@ -32,10 +39,7 @@ public class PreviewTests
     public async Task Thumbnails_LongEdgeIs256_BrokenFileFails()
     {
         using var workspace = new Workspace();
-        workspace.Image("a/1.png", 40, 30);
-        workspace.Image("a/2.png", 10, 20);
-        workspace.Broken("a/3.png");
-        var (_, model) = await workspace.OpenAsync();
+        var model = await OpenGroupWithBrokenMemberAsync(workspace);
 
         await Workspace.WaitUntil(() => model.Thumbnails.Value.Count == 3
             && model.Thumbnails.Value.All(item => item.Thumbnail.Value is not null || item.IsFailed.Value));

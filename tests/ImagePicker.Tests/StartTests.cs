@@ -1,4 +1,6 @@
 using Avalonia.Headless.XUnit;
+using Avalonia.VisualTree;
+using FluentAvalonia.UI.Controls;
 using Xunit;
 
 namespace ImagePicker.Tests;
@@ -12,11 +14,13 @@ public class StartTests
         workspace.Image("a/1.png");
         workspace.Image("b/1.png");
 
-        var (_, model) = await workspace.OpenAsync();
+        var (window, model) = await workspace.OpenAsync();
 
         await Workspace.WaitUntil(() => model.GroupPositionText.Value == "1 / 2");
         Assert.Equal("a", model.GroupKeyText.Value);
         Assert.Equal("a/1.png", model.CurrentMemberPathText.Value);
+        // The busy ring is hidden once the load is done.
+        Assert.False(window.GetVisualDescendants().OfType<FAProgressRing>().Single().IsEffectivelyVisible);
     }
 
     [AvaloniaFact]
