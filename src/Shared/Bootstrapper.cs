@@ -30,8 +30,13 @@ public class Bootstrapper : IAsyncDisposable
 
     public async ValueTask BuildAsync(CancellationToken cancellationToken = default)
     {
-        // Parse errors are not checked here, so Value is read even when parsing has failed.
         var options = CommandLine.Parser.Default.ParseArguments<Options>(Environment.GetCommandLineArgs());
+        // On a failed parse, such as an unknown option or a help request, the parser has already
+        // written the errors or the help text and Value is null, so the program ends here.
+        if (options.Tag == ParserResultType.NotParsed)
+        {
+            Environment.Exit(options.Errors.IsHelp() ? 0 : 1);
+        }
         string? configPath = options.Value.ConfigPath;
         
         AppConfig? config = null;

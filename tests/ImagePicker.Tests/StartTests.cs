@@ -1,3 +1,4 @@
+using System.Diagnostics;
 using Avalonia.Headless.XUnit;
 using Avalonia.VisualTree;
 using FluentAvalonia.UI.Controls;
@@ -21,6 +22,24 @@ public class StartTests
         Assert.Equal("a/1.png", model.CurrentMemberPathText.Value);
         // The busy ring is hidden once the load is done.
         Assert.False(window.GetVisualDescendants().OfType<FAProgressRing>().Single().IsEffectivelyVisible);
+    }
+
+    [Fact]
+    public async Task Start_HelpRequest_PrintsOptionsAndExits()
+    {
+        // The program itself, on a desktop that Xvfb provides, as a user starts it.
+        using var process = Process.Start(new ProcessStartInfo("xvfb-run",
+            ["-a", "dotnet", typeof(App).Assembly.Location, "--help"])
+        {
+            RedirectStandardOutput = true,
+            RedirectStandardError = true,
+        })!;
+        var token = TestContext.Current.CancellationToken;
+        var output = Task.WhenAll(process.StandardOutput.ReadToEndAsync(token), process.StandardError.ReadToEndAsync(token));
+        await process.WaitForExitAsync(token);
+
+        Assert.Equal(0, process.ExitCode);
+        Assert.Contains("--config", string.Concat(await output));
     }
 
     [AvaloniaFact]

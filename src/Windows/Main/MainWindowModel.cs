@@ -637,6 +637,8 @@ public class MainWindowModel : MainWindowModelBase, IAsyncDisposable
         if (items.Count == 0)
         {
             _currentMemberIndex = -1;
+            // A load still pending for an earlier member must not set the preview after this.
+            _memberDisplayEpoch++;
             CurrentMemberPathText.Value = string.Empty;
             PreviewImage.Value = null;
             PreviewFailed.Value = false;
