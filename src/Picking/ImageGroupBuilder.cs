@@ -38,20 +38,20 @@ public static class ImageGroupBuilder
 
     private static List<GroupMember> EnumerateMembers(string sourcePath, IReadOnlyList<string> excludedDirectoryPaths)
     {
-        var lowerRoot = Path.GetFullPath(sourcePath);
+        var rootPath = Path.GetFullPath(sourcePath);
         // The trailing separator stops an excluded "C:\a\b" from also matching "C:\a\bc\x.png".
-        var excldeReplaced = excludedDirectoryPaths.Select(Path.GetFullPath).Select(EnsureTrailingSeparator).ToList();
+        var excludedFullPathsWithSeparator = excludedDirectoryPaths.Select(Path.GetFullPath).Select(EnsureTrailingSeparator).ToList();
 
         var members = new List<GroupMember>();
-        foreach (var file in Directory.EnumerateFiles(lowerRoot, "*", SearchOption.AllDirectories))
+        foreach (var file in Directory.EnumerateFiles(rootPath, "*", SearchOption.AllDirectories))
         {
             if (!_extensions.Contains(Path.GetExtension(file)))
                 continue;
-            if (IsUnderAny(file, excldeReplaced))
+            if (IsUnderAny(file, excludedFullPathsWithSeparator))
                 continue;
 
             // Relative paths use '/' on every OS, so the group pattern is written one way.
-            var relativePath = Path.GetRelativePath(lowerRoot, file).Replace(Path.DirectorySeparatorChar, '/');
+            var relativePath = Path.GetRelativePath(rootPath, file).Replace(Path.DirectorySeparatorChar, '/');
             members.Add(new GroupMember(file, relativePath));
         }
 
