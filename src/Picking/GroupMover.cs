@@ -40,8 +40,8 @@ public static class GroupMover
         }
         catch (Exception ex)
         {
-            var fail = RollBack(completedMoves);
-            throw new PickingException("Failed to apply the group.", fail, ex);
+            var unrestoredFilePaths = RollBack(completedMoves);
+            throw new PickingException("Failed to apply the group.", unrestoredFilePaths, ex);
         }
 
         return new ApplyRecord(group, pickedFilePaths, completedMoves);
@@ -73,7 +73,7 @@ public static class GroupMover
         {
             // The paths reported are source paths whose files could not be returned to their
             // destination.
-            var fail = new List<string>();
+            var unrestoredFilePaths = new List<string>();
             foreach (var move in undoneMoves)
             {
                 try
@@ -82,17 +82,17 @@ public static class GroupMover
                 }
                 catch (Exception)
                 {
-                    fail.Add(move.SourceFilePath);
+                    unrestoredFilePaths.Add(move.SourceFilePath);
                 }
             }
 
-            throw new PickingException("Failed to undo the apply record.", fail, ex);
+            throw new PickingException("Failed to undo the apply record.", unrestoredFilePaths, ex);
         }
     }
 
     private static List<string> RollBack(List<FileMove> moves)
     {
-        var fail = new List<string>();
+        var unrestoredFilePaths = new List<string>();
         for (int i = moves.Count - 1; i >= 0; i--)
         {
             var move = moves[i];
@@ -103,11 +103,11 @@ public static class GroupMover
             catch (Exception)
             {
                 // Collected paths are files left in the destination, for the caller to report.
-                fail.Add(move.DestinationFilePath);
+                unrestoredFilePaths.Add(move.DestinationFilePath);
             }
         }
 
-        return fail;
+        return unrestoredFilePaths;
     }
 
     /// <summary>
@@ -124,8 +124,8 @@ public static class GroupMover
 
         var directory = Path.GetDirectoryName(candidate)!;
         var fileName = Path.GetFileName(candidate);
-        const int offset = 1024;
-        for (int i = 0; i < offset; i++)
+        const int maxAttempts = 1024;
+        for (int i = 0; i < maxAttempts; i++)
         {
             candidate = Path.Combine(directory, Path.GetFileNameWithoutExtension(fileName) + $"_{i}" + Path.GetExtension(fileName));
             if (!File.Exists(candidate))
