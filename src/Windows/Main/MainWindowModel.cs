@@ -257,19 +257,19 @@ public class MainWindowModel : MainWindowModelBase, IAsyncDisposable
                 string groupPattern = GroupPattern.Value;
                 // These defaults match the ones in SaveConfigAsync. For example, a MaxFileCount of
                 // "abc" or "0" is treated as 15000 and saved back as 15000.
-                int maxFileCount = ParseIntOrDefault(MaxFileCount.Value, 15000);
-                int maxGroupSize = ParseIntOrDefault(MaxGroupSize.Value, 100);
+                int maxFileCount = ParseIntOrDefault(MaxFileCount.Value, AppConfig.DefaultMaxFileCount);
+                int maxGroupSize = ParseIntOrDefault(MaxGroupSize.Value, AppConfig.DefaultMaxGroupSize);
 
-                var scanDirectoryPaths = new List<string>();
-                // A blank picked or unpicked path is left out of the scan list instead of being
+                var excludedDirectoryPaths = new List<string>();
+                // A blank picked or unpicked path is left out of the excluded list instead of being
                 // passed along as an empty directory.
                 if (!string.IsNullOrWhiteSpace(pickedPath))
                 {
-                    scanDirectoryPaths.Add(pickedPath);
+                    excludedDirectoryPaths.Add(pickedPath);
                 }
                 if (!string.IsNullOrWhiteSpace(unpickedPath))
                 {
-                    scanDirectoryPaths.Add(unpickedPath);
+                    excludedDirectoryPaths.Add(unpickedPath);
                 }
 
                 GroupingResult result;
@@ -281,7 +281,7 @@ public class MainWindowModel : MainWindowModelBase, IAsyncDisposable
                             GroupPattern: groupPattern,
                             MaxFileCount: maxFileCount,
                             MaxGroupSize: maxGroupSize,
-                            ExcludedDirectoryPaths: scanDirectoryPaths));
+                            ExcludedDirectoryPaths: excludedDirectoryPaths));
                 }
                 catch (Exception ex) when (ex is DirectoryNotFoundException or ArgumentException)
                 {
@@ -830,8 +830,8 @@ public class MainWindowModel : MainWindowModelBase, IAsyncDisposable
         _config.PickedPath = PickedPath.Value;
         _config.UnpickedPath = UnpickedPath.Value;
         _config.GroupPattern = GroupPattern.Value;
-        _config.MaxFileCount = ParseIntOrDefault(MaxFileCount.Value, 15000);
-        _config.MaxGroupSize = ParseIntOrDefault(MaxGroupSize.Value, 100);
+        _config.MaxFileCount = ParseIntOrDefault(MaxFileCount.Value, AppConfig.DefaultMaxFileCount);
+        _config.MaxGroupSize = ParseIntOrDefault(MaxGroupSize.Value, AppConfig.DefaultMaxGroupSize);
 
         try
         {
