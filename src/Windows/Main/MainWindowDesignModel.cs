@@ -1,4 +1,5 @@
 using System.Reactive.Disposables;
+using ImagePicker.Shared;
 using Reactive.Bindings;
 using Reactive.Bindings.Extensions;
 
@@ -35,10 +36,10 @@ public class MainWindowDesignModel : MainWindowModelBase, IDisposable
                 .AddTo(_disposable);
 
             // Numbers are turned into strings because the base class holds these limits as text.
-            MaxFileCount = new ReactivePropertySlim<string>(15000.ToString())
+            MaxFileCount = new ReactivePropertySlim<string>(AppConfig.DefaultMaxFileCount.ToString())
                 .AddTo(_disposable);
 
-            MaxGroupSize = new ReactivePropertySlim<string>(100.ToString())
+            MaxGroupSize = new ReactivePropertySlim<string>(AppConfig.DefaultMaxGroupSize.ToString())
                 .AddTo(_disposable);
 
             GroupPositionText = new ReactivePropertySlim<string>("3 / 120")
